@@ -1,5 +1,4 @@
 // Stand-in for Windows Management Instrumentation: one instance of a WMI class, read from a row of its table.
-using System;
 using System.Collections.Generic;
 
 namespace System.Management
