@@ -49,6 +49,16 @@ namespace System.Management
                 filterValue = condition[1].Trim().Trim('\'', '"');
             }
 
+            int[] selectedColumns = new int[selected.Length];
+            for (int i = 0; i < selected.Length; i++)
+            {
+                selectedColumns[i] = ColumnIndex(columns, selected[i].Trim());
+                if (selectedColumns[i] < 0)
+                {
+                    throw new InvalidOperationException("Invalid query");
+                }
+            }
+
             List<ManagementObject> results = new List<ManagementObject>();
             for (int i = 1; i < lines.Length; i++)
             {
@@ -56,13 +66,8 @@ namespace System.Management
                 string[] cells = lines[i].Split('\t');
                 if (filterColumn >= 0 && Cell(cells, filterColumn) != filterValue) continue;
                 Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                foreach (string name in selected)
+                foreach (int column in selectedColumns)
                 {
-                    int column = ColumnIndex(columns, name.Trim());
-                    if (column < 0)
-                    {
-                        throw new InvalidOperationException("Invalid query");
-                    }
                     properties[columns[column]] = Cell(cells, column);
                 }
                 results.Add(new ManagementObject(properties));
