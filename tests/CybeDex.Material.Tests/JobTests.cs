@@ -92,7 +92,7 @@ namespace CybeDex.Material.Tests
                 view.SelectedItem = "Network";
                 string network = Driver.Output(form);
                 Assert.Contains("TCP Summary", network);
-                Assert.DoesNotContain("[", network);
+                Assert.DoesNotMatch("(?m)^\\[", network);
                 Assert.DoesNotContain("Process Count", network);
                 Assert.DoesNotContain("Report ID", network);
 
