@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using CybeDex.Material.Native;
@@ -40,7 +42,10 @@ namespace CybeDex.Material.Tests
             {
                 Driver.Get<TextBox>(form, "caseTextBox").Text = "  Case 7 ";
                 Driver.Get<TextBox>(form, "analystTextBox").Text = "Ann";
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
                 Driver.Collect(form, true);
+                listener.Stop();
 
                 List<EvidenceRecord> evidence = Driver.Evidence(form);
                 List<string> areas = new List<string>();
@@ -58,6 +63,7 @@ namespace CybeDex.Material.Tests
                 Assert.Equal("Case 7", Driver.Row(evidence, "Case", "").Observed);
                 Assert.Equal("Ann", Driver.Row(evidence, "Analyst", "").Observed);
                 Assert.Equal("Extended", Driver.Row(evidence, "Depth", "").Observed);
+                Assert.Matches("^\\d+ established, [1-9]\\d* listening$", Driver.Row(evidence, "TCP Summary", "").Observed);
 
                 EvidenceRecord last = evidence[evidence.Count - 1];
                 Assert.Equal("Report ID", last.Signal);
@@ -129,6 +135,7 @@ namespace CybeDex.Material.Tests
         {
             using (MainForm form = Driver.OpenForm())
             {
+                Driver.Get<TextBox>(form, "notesTextBox").Text = "Ticket 42 | host vm";
                 Driver.Collect(form, false);
                 string path = Driver.TempFile("report.md");
                 Driver.SaveAs(Driver.FindButton(form, "MD"), path);
@@ -136,6 +143,8 @@ namespace CybeDex.Material.Tests
                 string report = File.ReadAllText(path);
                 Assert.StartsWith("# CybeDex Material Report", report);
                 Assert.Contains("## Evidence", report);
+                Assert.Contains("| Counts | Noted ", report);
+                Assert.Contains("| Notes | Ticket 42 \\| host vm |", report);
                 Assert.Equal(Driver.Evidence(form).Count + 2, Regex.Matches(report.Substring(report.IndexOf("## Evidence", StringComparison.Ordinal)), "^\\|", RegexOptions.Multiline).Count);
                 Assert.Equal("Markdown report exported.", Driver.Get<Label>(form, "summaryLabel").Text);
             }

@@ -719,6 +719,8 @@ namespace CybeDex.Material.Native
                         sample.Add(connection.LocalEndPoint + " -> " + connection.RemoteEndPoint + " " + connection.State);
                     }
                 }
+                // .NET on Windows leaves listeners out of the active connections; Mono lists them there.
+                if (listening == 0) listening = globalProperties.GetActiveTcpListeners().Length;
 
                 records.Add(new EvidenceRecord("Network", "TCP Summary", established + " established, " + listening + " listening", "Sample: " + JoinOrNone(sample), established > 80 ? "Review" : "Noted"));
             }
@@ -991,7 +993,7 @@ namespace CybeDex.Material.Native
             builder.AppendLine("|---|---|");
             foreach (string line in lines)
             {
-                if (line.IndexOf(": ", StringComparison.Ordinal) > 0 && line.IndexOf(" | ", StringComparison.Ordinal) < 0)
+                if (line.IndexOf(": ", StringComparison.Ordinal) > 0)
                 {
                     int split = line.IndexOf(": ", StringComparison.Ordinal);
                     builder.AppendLine("| " + EscapeMarkdown(line.Substring(0, split)) + " | " + EscapeMarkdown(line.Substring(split + 2)) + " |");
