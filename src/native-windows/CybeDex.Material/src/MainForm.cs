@@ -505,7 +505,7 @@ namespace CybeDex.Material.Native
                         ? "Collection stopped safely. " + failure
                         : "Collection complete. " + noted + " noted, " + review + " review, " + alert + " alert. " + comparison;
                     countLabel.Text = lastEvidence.Count + " evidence rows";
-                    progressBar.ProgressValue = failed ? 100 : 100;
+                    progressBar.ProgressValue = 100;
                     progressBar.Invalidate();
                     progressLabel.Text = failed ? "Stopped. Error captured in evidence." : "Finished. Evidence is ready.";
                     RenderEvidence();
