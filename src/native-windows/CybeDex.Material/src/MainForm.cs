@@ -586,8 +586,7 @@ namespace CybeDex.Material.Native
 
         private bool PostToUi(MethodInvoker action)
         {
-            MethodInvoker safeAction = null;
-            safeAction = delegate
+            MethodInvoker safeAction = delegate
             {
                 try
                 {
